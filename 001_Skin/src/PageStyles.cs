@@ -273,10 +273,10 @@ namespace Skin
         {
             try
             {
-                // Reflection reads Control's private static EventPaint key and Component's
+                // Reflection reads Control's private static EventPaint key (PaintEvent under Mono) and Component's
                 // protected Events list; if either lookup fails, the exception is swallowed and no
                 // handler is removed.
-                FieldInfo f = typeof(Control).GetField("EventPaint", BindingFlags.Static | BindingFlags.NonPublic);
+                FieldInfo f = typeof(Control).GetField("EventPaint", BindingFlags.Static | BindingFlags.NonPublic) ?? typeof(Control).GetField("PaintEvent", BindingFlags.Static | BindingFlags.NonPublic);
                 PropertyInfo p = typeof(System.ComponentModel.Component).GetProperty("Events", BindingFlags.Instance | BindingFlags.NonPublic);
                 System.ComponentModel.EventHandlerList ev = (System.ComponentModel.EventHandlerList)p.GetValue(c, null);
                 object key = f.GetValue(null);
@@ -948,7 +948,7 @@ namespace Skin
                 // Reading Handle makes sure the native edit window exists before the message is
                 // sent to it.
                 IntPtr h = tb0.Handle;
-                SendMessage(h, 0x1501, new IntPtr(1), "搜索昵称 / 快手号 / 直播间");
+                try { SendMessage(h, 0x1501, new IntPtr(1), "搜索昵称 / 快手号 / 直播间"); } catch { }
             }
 
             // 日期筛选 + 复选

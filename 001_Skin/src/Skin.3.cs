@@ -560,7 +560,7 @@ namespace Skin
         /// <summary>
         /// Depth-first over the control tree. A button counts as bound only if Control's private
         /// EventClick key and Component's protected Events list both resolve and the list holds a
-        /// handler for that key. Any failed lookup counts the button as missing.
+        /// handler for that key (Mono names the key ClickEvent). Any failed lookup counts the button as missing.
         /// </summary>
         private static void Walk(Control c, List<string> rows, ref int total, ref int missing)
         {
@@ -569,7 +569,7 @@ namespace Skin
             if (b != null)
             {
                 total++;
-                var eventClick = typeof(Control).GetField("EventClick", BindingFlags.Static | BindingFlags.NonPublic);
+                var eventClick = typeof(Control).GetField("EventClick", BindingFlags.Static | BindingFlags.NonPublic) ?? typeof(Control).GetField("ClickEvent", BindingFlags.Static | BindingFlags.NonPublic);
                 var eventsProp = typeof(System.ComponentModel.Component).GetProperty("Events", BindingFlags.Instance | BindingFlags.NonPublic);
                 var events = eventsProp == null ? null : eventsProp.GetValue(b.Target, null) as System.ComponentModel.EventHandlerList;
                 var bound = eventClick != null && events != null && events[eventClick.GetValue(null)] != null;

@@ -224,7 +224,7 @@ namespace Skin {
     int Scale(int pixels)
     {
       // Design sizes are in 96-dpi pixels and never drop below 1; at 192 dpi Scale(3) is 6.
-      return Math.Max(1, (int)Math.Round(pixels * DeviceDpi / 96d));
+      using (Graphics g = CreateGraphics()) return Math.Max(1, (int)Math.Round(pixels * g.DpiX / 96d));
     }
     /// <summary>
     /// The inset is capped so a very thin control still keeps at least about two pixels of track.

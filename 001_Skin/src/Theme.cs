@@ -128,7 +128,7 @@ namespace Skin {
             Log("scale=" + f.AutoScaleMode +
                 " asd=" + f.AutoScaleDimensions +
                 " cur=" + f.CurrentAutoScaleDimensions +
-                " dpi=" + f.DeviceDpi +
+                " dpi=" + f.CreateGraphics().DpiX +
                 " client=" + f.ClientSize +
                 " nav=" + nav.Bounds + " tabs=" + tabs.Bounds);
             // Styling and the button audit can move or reorder controls, so layout and z-order are
