@@ -171,9 +171,15 @@ namespace Skin {
       if(memo.Parent!=null)memo.Parent.Controls.Add(this);
       SyncLayout();
     }
-    int Total{get{return memo.GetLineFromCharIndex(memo.TextLength)+1;}}
+    // Counted from both ends, and the top line read from how far the first character has moved,
+    // because Mono numbers lines from 1 and ignores the scroll in GetCharIndexFromPosition.
+    int Total{get{return memo.GetLineFromCharIndex(memo.TextLength)-memo.GetLineFromCharIndex(0)+1;}}
     int VisibleLines{get{return Math.Max(1,memo.ClientSize.Height/Math.Max(1,memo.Font.Height));}}
-    int TopLine{get{return memo.GetLineFromCharIndex(memo.GetCharIndexFromPosition(new Point(2,2)));}}
+    int TopLine{get{
+      if(memo.TextLength==0)return 0;
+      int y0=memo.GetPositionFromCharIndex(0).Y,c1=memo.GetFirstCharIndexFromLine(1);
+      int lh=c1>0?memo.GetPositionFromCharIndex(c1).Y-y0:memo.Font.Height;
+      return (int)Math.Round(Math.Abs(y0)/(double)Math.Max(1,lh));}}
     int MaxTop{get{return Math.Max(0,Total-VisibleLines);}}
     public void SyncLayout(){
       if(IsDisposed || memo.IsDisposed)return;
