@@ -114,10 +114,11 @@ public class SkinTests
         TabPage page = Page(3);
         TextBox memo = h.Ui(() => All<TextBox>(page)[0]);
         SkinMemoScroll bar = h.Ui(() => All<SkinMemoScroll>(page)[0]);
+        Func<bool> drawn = () => { using (Bitmap b = new Bitmap(bar.Width, bar.Height)) { bar.DrawToBitmap(b, new Rectangle(Point.Empty, b.Size)); return b.GetPixel(bar.Width / 2, bar.Height / 2).ToArgb() != bar.BackColor.ToArgb(); } };
         h.Ui(() => { memo.Text = "短"; });
-        Assert.False(h.Ui(() => bar.Visible));
+        Assert.True(h.Ui(() => bar.Visible && bar.Right == memo.Right && bar.Height == memo.Height && !drawn()));
         h.Ui(() => { memo.Text = string.Join("\r\n", Enumerable.Range(1, 200).Select(i => "第 " + i + " 行")); memo.SelectionStart = 0; memo.ScrollToCaret(); });
-        h.WaitFor(() => bar.Visible);
+        h.WaitFor(drawn);
         Func<int> top = () => (int)bar.GetType().GetProperty("TopLine", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(bar, null);
         h.Ui(() => Call(bar, "OnMouseWheel", Mouse(2, 2, 0, -120)));
         int afterWheel = h.Ui(top);

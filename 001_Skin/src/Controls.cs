@@ -155,7 +155,8 @@ namespace Skin {
     }
   }
 
-  // Drawn vertical scroll bar over the memo's right edge; it scrolls by moving the caret, so it
+  // Drawn vertical scroll bar over the memo's right edge; it always covers the native bar and
+  // draws its track and thumb only when the text overflows. It scrolls by moving the caret, so it
   // needs no scroll messages and works wherever TextBox does.
   internal sealed class SkinMemoScroll : Control {
     readonly TextBox memo; bool dragging; int dragOffset, lastTop=-1, lastTotal=-1;
@@ -184,7 +185,7 @@ namespace Skin {
     public void SyncLayout(){
       if(IsDisposed || memo.IsDisposed)return;
       if(Parent==null && memo.Parent!=null)memo.Parent.Controls.Add(this);
-      bool show=memo.Visible && Total>VisibleLines;
+      bool show=memo.Visible;
       if(Visible!=show)Visible=show;
       if(!show)return;
       int w=SystemInformation.VerticalScrollBarWidth;
@@ -230,6 +231,7 @@ namespace Skin {
     }
     protected override void OnPaint(PaintEventArgs e){
       Graphics g=e.Graphics; g.SmoothingMode=SmoothingMode.AntiAlias; g.Clear(C.Card);
+      if(MaxTop==0)return;
       U.Fill(g,new Rectangle(Width/2-1,3,3,Math.Max(1,Height-6)),1,C.LineSoft);
       U.Fill(g,Thumb,3,dragging?C.Gold:C.Mute);
     }
