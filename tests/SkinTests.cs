@@ -124,7 +124,15 @@ public class SkinTests
         int afterWheel = h.Ui(top);
         Assert.True(afterWheel > 0);
         h.Ui(() => Call(bar, "OnMouseDown", Mouse(2, bar.Height - 4)));
-        Assert.True(h.Ui(top) > afterWheel);
+        int afterClick = h.Ui(top);
+        Assert.True(afterClick > afterWheel);
+        // With the caret at the end, the wheel up and a click above the thumb still scroll up.
+        int atEnd = h.Ui(() => { memo.SelectionStart = memo.TextLength; memo.ScrollToCaret(); return top(); });
+        h.Ui(() => Call(bar, "OnMouseWheel", Mouse(2, 2, 0, 120)));
+        int upWheel = h.Ui(top);
+        Assert.True(upWheel < atEnd);
+        h.Ui(() => Call(bar, "OnMouseDown", Mouse(2, 4)));
+        Assert.True(h.Ui(top) < upWheel);
         h.Ui(() => { memo.Text = ""; });
     }
 

@@ -197,6 +197,7 @@ namespace Skin {
     }
     /// <summary>
     /// The caret goes to the end first and then to the wanted line, so that line ends up at the top.
+    /// It goes back to its old place only when that line stays in view, as setting it scrolls it into view.
     /// </summary>
     internal void ScrollToLine(int line){
       line=Math.Max(0,Math.Min(MaxTop,line));
@@ -205,7 +206,7 @@ namespace Skin {
       memo.SelectionStart=memo.TextLength; memo.ScrollToCaret();
       int c=memo.GetFirstCharIndexFromLine(line); if(c<0)return;
       memo.SelectionStart=c; memo.ScrollToCaret();
-      if(keep>=c)memo.SelectionStart=Math.Min(keep,memo.TextLength);
+      if(keep>=c && memo.GetLineFromCharIndex(keep)-memo.GetLineFromCharIndex(0)<line+VisibleLines)memo.SelectionStart=Math.Min(keep,memo.TextLength);
       SyncLayout();
     }
     Rectangle Thumb{get{
