@@ -50,6 +50,13 @@ public class SkinTests
         Assert.Contains("TABS", log);
         Assert.DoesNotContain("Apply:", log);
         Assert.DoesNotContain("Tick:", log);
+        // A form with no tab control, applied twice in a domain of its own (Theme's state is static).
+        AppDomain d = AppDomain.CreateDomain("apply", null, new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(typeof(SkinTests).Assembly.Location) });
+        string[] again = ((ApplyElsewhere)d.CreateInstanceAndUnwrap(typeof(ApplyElsewhere).Assembly.FullName, typeof(ApplyElsewhere).FullName)).Run();
+        Assert.DoesNotContain("Apply:", again[0]);
+        Assert.Single(again[0].Split('\n'), l => l.Contains(" UI:System.Exception: probe"));
+        Assert.Equal("False", again[1]);
+        Assert.Equal("TOTAL=1 MISSING=1", again[2]);
     }
 
     [Fact]
@@ -137,6 +144,25 @@ public class SkinTests
     }
 
     [Fact]
+    public void PageStyles_CollapsingOneSiblingStillReachesTheNext()
+    {
+        h.Ui(() =>
+        {
+            Label a = new Label { Text = "数据明细" }, b = new Label { Text = "导入表格" }, pc = new Label { Text = "PC" }, bright = new Label { BackColor = Color.White };
+            Panel p = new Panel(), q = new Panel();
+            p.Controls.AddRange(new Control[] { a, b });
+            q.Controls.AddRange(new Control[] { pc, bright });
+            Type styles = typeof(NavPanel).Assembly.GetType("Skin.PageStyles");
+            styles.GetMethod("HideText", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, new object[] { p, new[] { "数据明细", "导入表格" } });
+            Assert.Equal(new Size(1, 1), b.Size);
+            object slots = Activator.CreateInstance(typeof(System.Collections.Generic.List<>).MakeGenericType(typeof(NavPanel).Assembly.GetType("Skin.Slot")));
+            styles.GetMethod("FixConn", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, new object[] { q, slots });
+            Assert.Equal(new Size(1, 1), pc.Size);
+            Assert.Equal(C.Card, bright.BackColor);
+        });
+    }
+
+    [Fact]
     public void NavPanel_ClickSelectsThePage_AndTheStatusOpensTheConnectionPage()
     {
         Page(0);
@@ -173,6 +199,7 @@ public class SkinTests
         DataGridView grid = h.Ui(() => All<DataGridView>(Tabs.TabPages[1])[0]);
         h.WaitFor(() => nav.Snapshot != null && nav.Snapshot.Emulator == "模拟器 · 已连接", 20);
         Assert.Equal("软件 · 监听中 / 待同步", h.Ui(() => nav.Snapshot.Software));
+        h.WaitFor(() => nav.Snapshot.Detail.Contains("本机推送端点可访问：" + Get(Get(h.Form, "_sync"), "Port")));
         int rows = h.Ui(() => grid.Rows.Count);
         Assert.Equal("OK 2", Post("/", "用户甲\tacc-a\t直播间 1\n用户乙\tacc-b\t直播间 2\n"));
         h.WaitFor(() => nav.Snapshot.Software == "软件 · 同步活跃");
@@ -205,5 +232,34 @@ public class SkinTests
         Assert.Equal("软件 · 监听中 / 待同步", ConnectionMonitor.DescribeSoftware(true, true, now.AddSeconds(10), now));
         Assert.Equal("软件 · 同步活跃", ConnectionMonitor.DescribeWithPull(true, false, true, DateTime.MinValue, now.AddSeconds(-5), now));
         Assert.Equal("软件 · 未监听", ConnectionMonitor.DescribeWithPull(true, false, false, DateTime.MinValue, now.AddSeconds(-5), now));
+    }
+}
+
+// Applies the skin to a form with no tab control, twice, on a UI thread of this domain, logging
+// aside; gives the log, whether the first timer still runs, and the button audit's last row (the
+// fixture's audit is put back).
+public class ApplyElsewhere : MarshalByRefObject
+{
+    public string[] Run()
+    {
+        string log = Path.Combine(Path.GetTempPath(), "apply-" + Guid.NewGuid().ToString("N") + ".log"), audit = Path.Combine(Path.GetTempPath(), "kq4", "button-audit.txt");
+        byte[] kept = File.ReadAllBytes(audit);
+        string[] r = null;
+        System.Threading.Thread th = new System.Threading.Thread(() =>
+        {
+            typeof(Theme).GetField("logPath", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, log);
+            File.Delete(audit);
+            Form f = new Form();
+            f.Controls.Add(new SkinButton(new Button { Text = "按钮" }, "s", C.Card));
+            Theme.Apply(f);
+            Timer first = (Timer)typeof(Theme).GetField("t", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+            Theme.Apply(f);
+            Application.OnThreadException(new Exception("probe"));
+            r = new[] { File.ReadAllText(log), first.Enabled.ToString(), File.Exists(audit) ? File.ReadAllLines(audit).Last() : "" };
+            f.Dispose();
+        });
+        try { th.SetApartmentState(System.Threading.ApartmentState.STA); th.Start(); th.Join(); }
+        finally { File.WriteAllBytes(audit, kept); }
+        return r;
     }
 }

@@ -316,8 +316,9 @@ namespace Skin
         private static void FixConn(Control root, List<Slot> l)
         {
             // Walks the connection page recursively, clearing background images, collapsing any
-            // control titled PC and darkening bright label and text box backgrounds.
-            foreach (Control c in root.Controls)
+            // control titled PC and darkening bright label and text box backgrounds. It walks a
+            // copy, as collapsing PC sends it back and so reorders root.Controls.
+            foreach (Control c in new System.Collections.ArrayList(root.Controls))
             {
                 try { if (c.BackgroundImage != null) c.BackgroundImage = null; } catch { }
                 Panel pn = c as Panel; if (pn != null && pn.BackgroundImage != null) pn.BackgroundImage = null;
@@ -481,7 +482,8 @@ namespace Skin
         /// </summary>
         private static void HideText(Control root, params string[] keys)
         {
-            foreach (Control c in root.Controls)
+            // A copy is walked, as sending a label back reorders root.Controls.
+            foreach (Control c in new System.Collections.ArrayList(root.Controls))
             {
                 // Because the continue happens before the recursive call, children of a tagged
                 // control are never visited.

@@ -302,7 +302,7 @@ namespace Skin
                 var stale = checkedAt != DateTime.MinValue && (now - checkedAt).TotalSeconds > 15;
                 s.Emulator = "模拟器 · " + (stale ? "检测超时" : adbText);
                 s.EmulatorColor = stale ? C.Warn : adbColor;
-                s.Detail = detail + "\nADB：" + adbDetail + "\nADB 在线不代表已完成数据同步。点击打开连接设置。";
+                s.Detail = detail + (pushDetail.Length > 0 ? "\n" + pushDetail : "") + "\nADB：" + adbDetail + "\nADB 在线不代表已完成数据同步。点击打开连接设置。";
             }
             return s;
         }

@@ -24,6 +24,7 @@ namespace Skin {
         static Form form;
         static Timer t;
         static bool darkApplied;
+        static bool logHooked;
         static ChromeResize chrome;
         static ConnectionMonitor connectionMonitor;
         /// <summary>
@@ -54,7 +55,10 @@ namespace Skin {
                                     new IntPtr(-4)));
             }
             catch (Exception e) { Log("dpiErr " + e.Message); }
-            // Unhandled UI-thread and app-domain exceptions are routed to the same log.
+            // Unhandled UI-thread and app-domain exceptions are routed to the same log, hooked
+            // on the first Apply only.
+            if (!logHooked) {
+            logHooked = true;
             Application.ThreadException += delegate(object s,
                 System.Threading.ThreadExceptionEventArgs ee) {
                 Log("UI:" + ee.Exception);
@@ -63,6 +67,7 @@ namespace Skin {
                 delegate(object s, UnhandledExceptionEventArgs ee) {
                     Log("APP:" + ee.ExceptionObject);
                 };
+            }
 
             // Layout stays suspended through border, size and child changes, and is resumed only
             // after LayoutShell and Reorder have run.
@@ -121,6 +126,8 @@ namespace Skin {
             Reorder();
             f.ResumeLayout(true);
 
+            // A repeated Apply stops and disposes the previous timer before starting a new one.
+            if (t != null) { t.Stop(); t.Dispose(); }
             t = new Timer();
             t.Interval = 250;
             t.Tick += OnTick;
@@ -130,7 +137,7 @@ namespace Skin {
                 " cur=" + f.CurrentAutoScaleDimensions +
                 " dpi=" + f.CreateGraphics().DpiX +
                 " client=" + f.ClientSize +
-                " nav=" + nav.Bounds + " tabs=" + tabs.Bounds);
+                " nav=" + nav?.Bounds + " tabs=" + tabs?.Bounds);
             // Styling and the button audit can move or reorder controls, so layout and z-order are
             // applied a second time afterwards.
             PageStyles.ApplyAll(tabs);
