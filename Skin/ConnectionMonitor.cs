@@ -13,7 +13,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading;
-using System.Linq;
 using System.Linq.Expressions;
 using System.Collections.Generic;
 using System.Net;
@@ -21,9 +20,6 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Runtime.InteropServices;
 
 namespace Skin
 {
@@ -103,10 +99,10 @@ namespace Skin
             // breaking Read.
             try
             {
-                const System.Reflection.BindingFlags F =
-                    System.Reflection.BindingFlags.Instance |
-                    System.Reflection.BindingFlags.Public |
-                    System.Reflection.BindingFlags.NonPublic;
+                const BindingFlags F =
+                    BindingFlags.Instance |
+                    BindingFlags.Public |
+                    BindingFlags.NonPublic;
                 // OnEntriesSource is preferred; OnEntries is used only when that field is missing
                 // or holds null.
                 var field = pull.GetType().GetField("OnEntriesSource", F);
@@ -130,13 +126,13 @@ namespace Skin
                 var parameters = field.FieldType.GetMethod("Invoke").GetParameters();
                 if (parameters.Length < 1 || parameters.Length > 2 ||
                     (parameters.Length == 2 && parameters[1].ParameterType != typeof(bool))) return;
-                var arguments = new System.Linq.Expressions.ParameterExpression[parameters.Length];
-                for (var i = 0; i < arguments.Length; i++) arguments[i] = System.Linq.Expressions.Expression.Parameter(parameters[i].ParameterType, "arg" + i);
-                var emulator = arguments.Length == 2 ? (System.Linq.Expressions.Expression)arguments[1] : System.Linq.Expressions.Expression.Constant(false);
-                var recorder = typeof(ConnectionMonitor).GetMethod("RecordPull", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                var arguments = new ParameterExpression[parameters.Length];
+                for (var i = 0; i < arguments.Length; i++) arguments[i] = Expression.Parameter(parameters[i].ParameterType, "arg" + i);
+                var emulator = arguments.Length == 2 ? (Expression)arguments[1] : Expression.Constant(false);
+                var recorder = typeof(ConnectionMonitor).GetMethod("RecordPull", BindingFlags.Instance | BindingFlags.NonPublic);
                 // The first argument is converted to object to match RecordPull's parameter type.
-                var call = System.Linq.Expressions.Expression.Call(System.Linq.Expressions.Expression.Constant(this), recorder, System.Linq.Expressions.Expression.Convert(arguments[0], typeof(object)), emulator);
-                var lambda = System.Linq.Expressions.Expression.Lambda(field.FieldType, call, arguments).Compile();
+                var call = Expression.Call(Expression.Constant(this), recorder, Expression.Convert(arguments[0], typeof(object)), emulator);
+                var lambda = Expression.Lambda(field.FieldType, call, arguments).Compile();
                 // Combine keeps existing subscribers; the recorder runs after them.
                 field.SetValue(pull, Delegate.Combine(source, lambda));
                 observedPull = pull;
@@ -263,7 +259,7 @@ namespace Skin
             ObservePull(pull);
             DateTime pulled; string pd;
             // Copies time and detail together so they describe the same pull.
-            var pullGate = gate; lock (pullGate) { pulled = pulledAt; pd = pullDetail; }
+            lock (gate) { pulled = pulledAt; pd = pullDetail; }
             s.Software = DescribeWithPull(known, listening, Equals(Field(pull, "Running"), true), peer, pulled, now);
             // Colour follows the chosen text: active, then unknown, then not listening, otherwise
             // waiting.
@@ -285,8 +281,7 @@ namespace Skin
             if (adb != null) path = adb.Text.Trim().Trim('"');
             if (!File.Exists(path)) path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "adb.exe");
             if (!File.Exists(path)) path = @"D:\leidian\LDPlayer9\adb.exe";
-            var monitorGate = gate;
-            lock (monitorGate)
+            lock (gate)
             {
                 // Throttles to one probe in flight and one queue every five seconds. next is set
                 // when queuing, not when the probe finishes.
@@ -565,7 +560,7 @@ namespace Skin
         private static void Walk(Control c, List<string> rows, ref int total, ref int missing)
         {
             // Controls that are not SkinButton give null and are only recursed into.
-            var b = (object)c as SkinButton;
+            var b = c as SkinButton;
             if (b != null)
             {
                 total++;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -57,7 +56,7 @@ namespace Skin
         /// Memo TextBox from the notes page and the placeholder label laid over it; Enforce shows
         /// the placeholder only while the box is empty and unfocused.
         /// </summary>
-        private static Control memoBox;
+        private static TextBox memoBox;
         private static Label memoPh;
         private static SkinMemoScroll memoScroll;
         /// <summary>
@@ -344,7 +343,7 @@ namespace Skin
             // With OwnerDrawFixed every item is drawn by the DrawItem handler below, with a fixed
             // 22 px item height.
             cb.DrawMode = DrawMode.OwnerDrawFixed;
-            cb.BackColor = Color.FromArgb(24, 24, 35);
+            cb.BackColor = C.Side;
             cb.ForeColor = C.Text;
             cb.ItemHeight = 22;
             // Each call adds another handler, so calling it twice on the same combo would paint
@@ -353,7 +352,7 @@ namespace Skin
             {
                 ComboBox c = (ComboBox)s;
                 bool sel = (e.State & DrawItemState.Selected) == DrawItemState.Selected;
-                using (SolidBrush b = new SolidBrush(sel ? Color.FromArgb(52, 46, 78) : Color.FromArgb(24, 24, 35)))
+                using (SolidBrush b = new SolidBrush(sel ? C.Sel : C.Side))
                     e.Graphics.FillRectangle(b, e.Bounds);
                 // Index −1, which is raised for the edit portion when nothing is selected, falls
                 // back to the combo's own Text.
@@ -545,7 +544,7 @@ namespace Skin
                 bool seen = false;
                 // Linear search over the existing slots; a control already placed by Sx or Hide is
                 // not recorded a second time.
-                foreach (Slot s in slots) { Slot x = s; if (x.Ctl == c) { seen = true; break; } }
+                foreach (Slot s in slots) { if (s.Ctl == c) { seen = true; break; } }
                 // Controls already collapsed to 1×1 are skipped, so hidden natives are not
                 // stretched back by scaling.
                 if (!seen && c.Width > 1 && c.Height > 1)
@@ -750,13 +749,13 @@ namespace Skin
             Btn(l, FindLike(root, "查看日志", typeof(Button)), new Rectangle(718, 172, 80, 34), "g", C.Bg);
 
             // Only the first ComboBox directly in root is handled.
-            Control cb2 = null; foreach (Control c in root.Controls) if (c is ComboBox) { cb2 = c; break; }
+            ComboBox cb2 = null; foreach (Control c in root.Controls) if (c is ComboBox) { cb2 = (ComboBox)c; break; }
             // The native combo is owner-drawn dark first and then collapsed behind a SkinCombo,
             // which is synced by Enforce.
-            DarkCombo(cb2 as ComboBox);
+            DarkCombo(cb2);
             // The native combo is collapsed and recorded in nativeTargets; the SkinCombo slot
             // starts at (130,174), next to the refresh-list button.
-            if (cb2 != null) { SkinCombo scb = new SkinCombo((ComboBox)cb2); HideNative(cb2); l.Add(Hide(cb2)); l.Add(Sx(scb, new Rectangle(130, 174, 140, 30))); }
+            if (cb2 != null) { SkinCombo scb = new SkinCombo(cb2); HideNative(cb2); l.Add(Hide(cb2)); l.Add(Sx(scb, new Rectangle(130, 174, 140, 30))); }
             // 复选/滑块改为与主背景一致的皮肤控件
             Chk(l, FindLike(root, "声音提醒", typeof(CheckBox)), new Rectangle(656, 236, 122, 24), C.Bg);
             // The volume caption is collapsed; the slider placed below takes its spot.
@@ -934,13 +933,13 @@ namespace Skin
             Btn(l, FindLike(page, "添加固定提醒", typeof(Button)), new Rectangle(600, 92, 146, 36), "s", C.Card);
             Btn(l, FindLike(page, "固定提醒名单", typeof(Button)), new Rectangle(756, 92, 202, 36), "s", C.Card);
             // 搜索输入：第一个 TextBox 去边框放进圆角面板，并设置占位提示
-            Control tb0 = null; foreach (Control c in page.Controls) if (c is TextBox) { tb0 = c; break; }
+            TextBox tb0 = null; foreach (Control c in page.Controls) if (c is TextBox) { tb0 = (TextBox)c; break; }
             // The first TextBox directly on the page is taken as the search box and placed inside
             // findBox with a 10 px inset.
             l.Add(Sx(tb0, new Rectangle(30, 166, 256, 26)));
             if (tb0 != null)
             {
-                ((TextBox)tb0).BorderStyle = BorderStyle.None;
+                tb0.BorderStyle = BorderStyle.None;
                 // C.CardHi sets the search box apart from the surrounding card.
                 tb0.BackColor = C.CardHi;
                 tb0.ForeColor = C.Text;
@@ -956,13 +955,13 @@ namespace Skin
             // 日期筛选 + 复选
             Chk(l, FindLike(page, "日期筛选", typeof(CheckBox)), new Rectangle(306, 167, 106, 24), C.Bg);
             // 日期框：藏掉原件，用自绘 SkinDate 接管
-            Control dp = null;
+            DateTimePicker dp = null;
             // Only the first DateTimePicker is skinned; SkinDate shows its value and Enforce
             // re-syncs it.
-            foreach (Control c in page.Controls) if (c is DateTimePicker) { dp = c; break; }
+            foreach (Control c in page.Controls) if (c is DateTimePicker) { dp = (DateTimePicker)c; break; }
             // The native picker is collapsed and recorded in nativeTargets, and the SkinDate slot
             // sits between the two filter checkboxes.
-            if (dp != null) { SkinDate sd = new SkinDate((DateTimePicker)dp); HideNative(dp); l.Add(Hide(dp)); l.Add(Sx(sd, new Rectangle(418, 162, 120, 32))); }
+            if (dp != null) { SkinDate sd = new SkinDate(dp); HideNative(dp); l.Add(Hide(dp)); l.Add(Sx(sd, new Rectangle(418, 162, 120, 32))); }
             Chk(l, FindLike(page, "已批作业筛选", typeof(CheckBox)), new Rectangle(548, 167, 144, 24), C.Bg);
             // Refresh, export and clear form a row of equal 66 px buttons spaced 72 px apart.
             Btn(l, FindLike(page, "刷新", typeof(Button)), new Rectangle(700, 162, 66, 32), "s", C.Bg);
@@ -1103,35 +1102,33 @@ namespace Skin
             Chk(l, FindLike(page, "主动拉取数据", typeof(CheckBox)), new Rectangle(32, 246, 160, 24), C.Card);
             Btn(l, FindLike(page, "手动手机IP", typeof(Button)), new Rectangle(200, 242, 112, 32), "s", C.Card);
             l.Add(Sx(FindLike(page, "选择电脑网卡"), new Rectangle(32, 284, 512, 22)));
-            Control cb = null; foreach (Control c in page.Controls) if (c is ComboBox) { cb = c; break; }
+            ComboBox cb = null; foreach (Control c in page.Controls) if (c is ComboBox) { cb = (ComboBox)c; break; }
             // Same treatment as on the live page: the first ComboBox is owner-drawn dark and then
             // covered by a SkinCombo.
-            DarkCombo(cb as ComboBox);
+            DarkCombo(cb);
             // The native combo is collapsed and recorded in nativeTargets; the skin spans 372 px,
             // leaving room for the refresh button at x 416.
-            if (cb != null) { SkinCombo scb = new SkinCombo((ComboBox)cb); HideNative(cb); l.Add(Hide(cb)); l.Add(Sx(scb, new Rectangle(32, 310, 372, 30))); }
+            if (cb != null) { SkinCombo scb = new SkinCombo(cb); HideNative(cb); l.Add(Hide(cb)); l.Add(Sx(scb, new Rectangle(32, 310, 372, 30))); }
             Btn(l, FindLike(page, "刷新网卡", typeof(Button)), new Rectangle(416, 309, 106, 32), "s", C.Card);
 
             // 右栏：手机端填写
             l.Add(Sx(FindLike(page, "手机端", typeof(Label)), new Rectangle(594, 126, 360, 24)));
-            Control ip = null;
+            TextBox ip = null;
             // 地址框：深色块 + 金色字
-            foreach (Control c in page.Controls) if (c is TextBox && c.Text != null && c.Text.Contains(":")) { ip = c; break; }
+            foreach (Control c in page.Controls) if (c is TextBox && c.Text != null && c.Text.Contains(":")) { ip = (TextBox)c; break; }
             // The address box is the first TextBox whose text contains a colon; if none qualifies,
             // the slot holds null.
             l.Add(Sx(ip, new Rectangle(594, 150, 226, 30)));
             if (ip != null)
             {
-                ((TextBox)ip).BorderStyle = BorderStyle.None;
+                ip.BorderStyle = BorderStyle.None;
                 // With the selection cleared and TabStop off, the address is not shown highlighted
                 // and is skipped by the Tab key.
                 ip.BackColor = C.Side;
                 ip.ForeColor = C.GoldSoft;
-                TextBox ipBox = ip as TextBox;
-                // ipBox is the same control as ip, so the earlier null check covers it.
-                ipBox.SelectionStart = 0;
-                ipBox.SelectionLength = 0;
-                ipBox.TabStop = false;
+                ip.SelectionStart = 0;
+                ip.SelectionLength = 0;
+                ip.TabStop = false;
             }
             Btn(l, FindLike(page, "复制地址", typeof(Button)), new Rectangle(830, 148, 122, 34), "s", C.Card);
             Btn(l, FindLike(page, "连接自检", typeof(Button)), new Rectangle(594, 198, 86, 34), "s", C.Card);
@@ -1148,22 +1145,21 @@ namespace Skin
             l.Add(Sx(lb1, new Rectangle(594, 264, 364, 116)));
             l.Add(Sx(FindLike(page, "未连接", typeof(Label)), new Rectangle(196, 404, 220, 30)));
             l.Add(Sx(FindLike(page, "ADB 路径", typeof(Label)), new Rectangle(32, 450, 300, 24)));
-            Control ad = null;
+            TextBox ad = null;
             // The path box is the first TextBox containing adb, ignoring case.
-            foreach (Control c in page.Controls) if (c is TextBox && c.Text != null && c.Text.ToLower().Contains("adb")) { ad = c; break; }
+            foreach (Control c in page.Controls) if (c is TextBox && c.Text != null && c.Text.ToLower().Contains("adb")) { ad = (TextBox)c; break; }
             l.Add(Sx(ad, new Rectangle(32, 476, 690, 28)));
             if (ad != null)
             {
                 // Same read-only styling as the address box, with C.Text2 text.
                 ad.Font = C.F(9f, FontStyle.Regular);
-                ((TextBox)ad).BorderStyle = BorderStyle.None;
+                ad.BorderStyle = BorderStyle.None;
                 ad.BackColor = C.Side;
                 ad.ForeColor = C.Text2;
-                TextBox adBox = ad as TextBox;
                 // Selection is cleared and Tab is skipped here too.
-                adBox.SelectionStart = 0;
-                adBox.SelectionLength = 0;
-                adBox.TabStop = false;
+                ad.SelectionStart = 0;
+                ad.SelectionLength = 0;
+                ad.TabStop = false;
             }
             // These buttons line the bottom card from x 32 onward, below the ADB path.
             Btn(l, FindLike(page, "自动找 ADB", typeof(Button)), new Rectangle(732, 474, 132, 32), "s", C.Card);
@@ -1210,7 +1206,7 @@ namespace Skin
                 // existing, is swallowed.
                 System.Text.StringBuilder sb = new System.Text.StringBuilder();
                 foreach (Control c in page.Controls) sb.AppendLine(c.GetType().Name + " | " + c.Text + " | " + c.Bounds + " | vis=" + c.Visible);
-                System.IO.File.WriteAllText(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "kq5", "p3dump.txt"), sb.ToString());
+                File.WriteAllText(Path.Combine(Path.GetTempPath(), "kq5", "p3dump.txt"), sb.ToString());
             }
             catch { }
             // Headings are created after the hide loop and carry KQ, so they survive it either
@@ -1234,7 +1230,6 @@ namespace Skin
                 c.BackColor = C.Card; c.ForeColor = C.Text;
                 ((TextBox)c).BorderStyle = BorderStyle.None;
                 ((TextBox)c).Multiline = true; c.Font = C.F(10.5f, FontStyle.Regular);
-                // This cast assumes the matched control is exactly a TextBox.
                 memoBox = (TextBox)c;
             }
             // 备忘录卡片 = “今日工作记录” + 文本域
@@ -1248,7 +1243,7 @@ namespace Skin
                 // same temp folder; any failure is swallowed.
                 System.Text.StringBuilder sb3 = new System.Text.StringBuilder();
                 foreach (Control c in page.Controls) sb3.AppendLine(c.GetType().Name + "|" + c.Text + "|" + c.Bounds + "|vis=" + c.Visible + "|tag=" + c.Tag);
-                System.IO.File.WriteAllText(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "kq5", "p4dump.txt"), sb3.ToString());
+                File.WriteAllText(Path.Combine(Path.GetTempPath(), "kq5", "p4dump.txt"), sb3.ToString());
             }
             catch { }
             // 其余未接管的原生控件隐藏
@@ -1279,9 +1274,8 @@ namespace Skin
                 memoBox.BackColor = C.Card; memoBox.ForeColor = C.Text2;
                 // ScrollBars are set to vertical before SkinMemoScroll wraps the box; Enforce
                 // keeps that scroll bar laid out.
-                TextBox memo = memoBox as TextBox;
-                memo.ScrollBars = ScrollBars.Vertical;
-                memoScroll = new SkinMemoScroll(memo);
+                memoBox.ScrollBars = ScrollBars.Vertical;
+                memoScroll = new SkinMemoScroll(memoBox);
                 // The placeholder has no slot; it stays at its fixed position just inside the
                 // memo's top-left corner.
                 Label em = new Label(); em.Text = "在这里记录今天的场次、名单调整、要盯的人……内容会自动保存。";
@@ -1456,10 +1450,10 @@ namespace Skin
         private static void DrawDarkComboItem(object s, DrawItemEventArgs e)
         {
             ComboBox c = (ComboBox)s;
-            // Selected items get background (52,46,78) with C.GoldSoft text; other items get
-            // (24,24,35) with C.Text.
+            // Selected items get background C.Sel with C.GoldSoft text; other items get C.Side
+            // with C.Text.
             bool sel = (e.State & DrawItemState.Selected) == DrawItemState.Selected;
-            using (SolidBrush b = new SolidBrush(sel ? Color.FromArgb(52, 46, 78) : Color.FromArgb(24, 24, 35)))
+            using (SolidBrush b = new SolidBrush(sel ? C.Sel : C.Side))
                 e.Graphics.FillRectangle(b, e.Bounds);
             // An index outside the item list, such as −1, falls back to the combo's Text; the text
             // is drawn 6 px in and 3 px down from the item's corner.

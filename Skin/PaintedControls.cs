@@ -10,17 +10,9 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.Drawing.Text;
-using System.Drawing.Printing;
-using System.Media;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using Brushes = System.Drawing.Brushes;
-using Cursors = System.Windows.Forms.Cursors;
-using CheckBox = System.Windows.Forms.CheckBox;
 namespace Skin {
   internal class SkinCheck : Control {
     /// <summary>
