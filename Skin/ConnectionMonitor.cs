@@ -339,10 +339,10 @@ namespace Skin
                         if (p.ExitCode != 0) { text = "检测失败"; lock (errors) detail = errors.ToString().Trim(); }
                         else
                         {
-                            string text2;
-                            lock (output) text2 = output.ToString();
-                            text = DescribeAdb(text2);
-                            detail = text2.Trim();
+                            string listing;
+                            lock (output) listing = output.ToString();
+                            text = DescribeAdb(listing);
+                            detail = listing.Trim();
                             // Connected is gold, no device is dim, and unauthorized or offline is
                             // warning.
                             color = text == "已连接" ? C.Gold : text == "未发现设备" ? C.Dim : C.Warn;
@@ -483,12 +483,12 @@ namespace Skin
             {
                 try
                 {
-                    var list = RunAdbStatus(adbPath, "devices");
+                    var list = RunAdb(adbPath, "devices");
                     foreach (var raw in list.Split('\n'))
                     {
                         var p = raw.Trim().Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                         if (p.Length >= 2 && p[1] == "device" && (p[0].StartsWith("emulator-") || p[0].StartsWith("127.0.0.1:")))
-                            RunAdbStatus(adbPath, "-s " + p[0] + " reverse tcp:8766 tcp:" + recovered);
+                            RunAdb(adbPath, "-s " + p[0] + " reverse tcp:8766 tcp:" + recovered);
                     }
                 }
                 catch (Exception ex)
@@ -503,7 +503,7 @@ namespace Skin
         /// Uses the same async read pattern as Probe but throws instead of returning a status:
         /// TimeoutException after 3 s, or IOException carrying stderr on a non-zero exit.
         /// </summary>
-        private static string RunAdbStatus(string path, string args)
+        private static string RunAdb(string path, string args)
         {
             using (var p = new Process())
             {

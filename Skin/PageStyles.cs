@@ -25,7 +25,7 @@ namespace Skin
         /// First DataGridView found directly on the user-data page; it gets fixed minimum column
         /// widths, 44 px rows and the data empty-state overlay.
         /// </summary>
-        private static DataGridView grid2;
+        private static DataGridView dataGrid;
         /// <summary>
         /// Created by StyleGrid, one per scroll axis, and re-laid out by Enforce on every call.
         /// </summary>
@@ -51,13 +51,13 @@ namespace Skin
         /// <summary>
         /// Root container of the live page as found in BuildLive.
         /// </summary>
-        private static Control wpLive;
+        private static Control liveRoot;
         /// <summary>
         /// Memo TextBox from the notes page and the placeholder label laid over it; Enforce shows
         /// the placeholder only while the box is empty and unfocused.
         /// </summary>
         private static TextBox memoBox;
-        private static Label memoPh;
+        private static Label memoPlaceholder;
         private static SkinMemoScroll memoScroll;
         /// <summary>
         /// Timer that ticks on the UI thread and calls UpdateKpi; null after Stop.
@@ -66,7 +66,7 @@ namespace Skin
         private static EmptyState liveEmpty;
         private static EmptyState dataEmpty;
         /// <summary>
-        /// Page currently being built; set only inside Build so Sx can add parentless controls to
+        /// Page currently being built; set only inside Build so Place can add parentless controls to
         /// it and can stop its parent-offset walk there.
         /// </summary>
         private static TabPage curPage;
@@ -206,21 +206,21 @@ namespace Skin
                 if (list.Columns[6].Width != fill) list.Columns[6].Width = fill;
             }
             // 用户数据表格列宽：按内容给出可读最小宽度，横向区域一起滚动
-            if (grid2 != null)
+            if (dataGrid != null)
             {
                 // Readable minimum widths for the first eight grid columns; any further columns
                 // keep whatever width they have.
                 int[] minw = { 216, 208, 104, 208, 46, 46, 90, 188 };
-                for (int i = 0; i < grid2.Columns.Count && i < minw.Length; i++)
+                for (int i = 0; i < dataGrid.Columns.Count && i < minw.Length; i++)
                 {
                     // Header text width plus 24 px of padding: a header measuring 60 px needs 84,
                     // so column 2 keeps its 104 minimum, while a header measuring 230 px would
                     // widen column 0 from 216 to 254.
-                    int need = TextRenderer.MeasureText(grid2.Columns[i].HeaderText, grid2.ColumnHeadersDefaultCellStyle.Font).Width + 24;
+                    int need = TextRenderer.MeasureText(dataGrid.Columns[i].HeaderText, dataGrid.ColumnHeadersDefaultCellStyle.Font).Width + 24;
                     int target = Math.Max(minw[i], need);
                     // Hidden columns are left untouched.
-                    if (grid2.Columns[i].Visible && grid2.Columns[i].Width != target)
-                        grid2.Columns[i].Width = target;
+                    if (dataGrid.Columns[i].Visible && dataGrid.Columns[i].Width != target)
+                        dataGrid.Columns[i].Width = target;
                 }
             }
             // Custom scroll bars are re-synced after the column widths may have changed the
@@ -229,7 +229,7 @@ namespace Skin
             if (dataHScroll != null && !dataHScroll.IsDisposed) dataHScroll.SyncLayout();
             if (memoScroll != null && !memoScroll.IsDisposed) memoScroll.SyncLayout();
             // The memo placeholder disappears as soon as the box has focus or any text.
-            if (memoPh != null && memoBox != null) memoPh.Visible = memoBox.Text.Length == 0 && !memoBox.Focused;
+            if (memoPlaceholder != null && memoBox != null) memoPlaceholder.Visible = memoBox.Text.Length == 0 && !memoBox.Focused;
             UpdateEmptyStates();
             // 连接页已接收手机/模拟器数字：保留原统计文本，隐藏旧控件，只显示自绘数字
             if (statLabs != null)
@@ -300,7 +300,7 @@ namespace Skin
                 if (c.HasChildren) FixDrop(c);
                 Panel pn = c as Panel; if (pn == null || pn is CardPanel) continue;
                 // Only panels 300–900 wide and 40–140 tall qualify; the 946×84 top panel that
-                // BuildData places first is wider than 900, so it is left where Sx put it.
+                // BuildData places first is wider than 900, so it is left where Place put it.
                 if (pn.Width < 300 || pn.Width > 900 || pn.Height < 40 || pn.Height > 140) continue; // 只处理数据页顶部拖拽区
                 StripPaint(pn);
                 pn.BorderStyle = BorderStyle.None;
@@ -381,7 +381,7 @@ namespace Skin
         /// Creates a slot that pins control c to rectangle r, given in page coordinates, and
         /// applies it immediately; a null control still yields a slot, which Enforce skips.
         /// </summary>
-        private static Slot Sx(Control c, Rectangle r)
+        private static Slot Place(Control c, Rectangle r)
         {
             Slot s = new Slot(); s.Ctl = c; s.Rect = r;
             if (c != null)
@@ -448,7 +448,7 @@ namespace Skin
         /// <summary>
         /// Replaces a native Button with a SkinButton at r, passing kind and the colour behind it
         /// (C.Bg on open areas, C.Card inside cards in this file); the result is a Hide slot for
-        /// the native button and an Sx slot for the skin.
+        /// the native button and a Place slot for the skin.
         /// </summary>
         private static SkinButton Btn(List<Slot> l, Control src, Rectangle r, string kind, Color canvas)
         {
@@ -458,7 +458,7 @@ namespace Skin
             SkinButton sb = new SkinButton(b, kind, canvas);
             // The native button stays in the form at 1×1, and the skin mirrors its Text and
             // Enabled through Enforce.
-            HideNative(b); l.Add(Hide(b)); l.Add(Sx(sb, r));
+            HideNative(b); l.Add(Hide(b)); l.Add(Place(sb, r));
             return sb;
         }
 
@@ -471,7 +471,7 @@ namespace Skin
             CheckBox cb = src as CheckBox;
             if (cb == null) return null;
             SkinCheck sk = new SkinCheck(cb, canvas);
-            HideNative(cb); l.Add(Hide(cb)); l.Add(Sx(sk, r));
+            HideNative(cb); l.Add(Hide(cb)); l.Add(Place(sk, r));
             return sk;
         }
 
@@ -542,7 +542,7 @@ namespace Skin
                 // of the slot list.
                 if (c is EmptyState) continue;            // 空态控件自己管理
                 bool seen = false;
-                // Linear search over the existing slots; a control already placed by Sx or Hide is
+                // Linear search over the existing slots; a control already placed by Place or Hide is
                 // not recorded a second time.
                 foreach (Slot s in slots) { if (s.Ctl == c) { seen = true; break; } }
                 // Controls already collapsed to 1×1 are skipped, so hidden natives are not
@@ -603,16 +603,16 @@ namespace Skin
             }
             // The data overlay works the same way but uses the grid's column header height for its
             // top offset.
-            if (dataEmpty != null && grid2 != null && !grid2.IsDisposed)
+            if (dataEmpty != null && dataGrid != null && !dataGrid.IsDisposed)
             {
                 bool has = false;
                 // The grid's blank new-row placeholder does not count as data.
-                foreach (DataGridViewRow r in grid2.Rows) if (!r.IsNewRow) { has = true; break; }
-                dataEmpty.Visible = !has && grid2.Visible;
+                foreach (DataGridViewRow r in dataGrid.Rows) if (!r.IsNewRow) { has = true; break; }
+                dataEmpty.Visible = !has && dataGrid.Visible;
                 // With the 44 px header from StyleGrid, a grid at (26,240,944,392) gives an
                 // overlay at (27,285,942,346).
-                dataEmpty.Bounds = new Rectangle(grid2.Left + 1, grid2.Top + grid2.ColumnHeadersHeight + 1,
-                    Math.Max(1, grid2.Width - 2), Math.Max(1, grid2.Height - grid2.ColumnHeadersHeight - 2));
+                dataEmpty.Bounds = new Rectangle(dataGrid.Left + 1, dataGrid.Top + dataGrid.ColumnHeadersHeight + 1,
+                    Math.Max(1, dataGrid.Width - 2), Math.Max(1, dataGrid.Height - dataGrid.ColumnHeadersHeight - 2));
                 if (dataEmpty.Visible) dataEmpty.BringToFront();
             }
         }
@@ -667,7 +667,7 @@ namespace Skin
             fill.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             page.Controls.Add(fill); fill.SendToBack();
 
-            // The finally block clears curPage even if a builder throws, so Sx never adds to or
+            // The finally block clears curPage even if a builder throws, so Place never adds to or
             // measures against a stale page.
             curPage = page;
             try
@@ -691,7 +691,7 @@ namespace Skin
             // Each overlay is added to its host's parent so that the coordinates computed by
             // UpdateEmptyStates share the host's coordinate space; neither overlay is given a
             // slot.
-            if (idx == 1 && grid2 != null) { dataEmpty = new EmptyState("还没有用户数据", "从电脑选择表格，或将表格拖入上方区域"); grid2.Parent.Controls.Add(dataEmpty); }
+            if (idx == 1 && dataGrid != null) { dataEmpty = new EmptyState("还没有用户数据", "从电脑选择表格，或将表格拖入上方区域"); dataGrid.Parent.Controls.Add(dataEmpty); }
             return l;
         }
 
@@ -708,10 +708,10 @@ namespace Skin
             root.Dock = DockStyle.None; root.Anchor = AnchorStyles.Top | AnchorStyles.Left;
             // The root is pinned to the full 1000×724 canvas, and its children are later placed in
             // its coordinates.
-            l.Add(Sx(root, new Rectangle(0, 0, 1000, 724)));
+            l.Add(Place(root, new Rectangle(0, 0, 1000, 724)));
             root.BackColor = C.Bg;
             // Stored for reference; the lookups below work on the local variable root.
-            wpLive = root;
+            liveRoot = root;
 
             // 统计说明文字：藏掉，仍作为 KPI 的数据源
             statLabel = FindLike(root, "本次新增", typeof(Label)) as Label;
@@ -741,7 +741,7 @@ namespace Skin
             Btn(l, FindLike(root, "停止演示", typeof(Button)), new Rectangle(660, 8, 92, 38), "g", C.Bg);
             Btn(l, FindLike(root, "刷新名单", typeof(Button)), new Rectangle(26, 172, 96, 34), "s", C.Bg);
             Control hint = FindLike(root, "切换日期选择监测的用户", typeof(Label));
-            l.Add(Sx(hint, new Rectangle(278, 178, 170, 22)));
+            l.Add(Place(hint, new Rectangle(278, 178, 170, 22)));
             if (hint != null) { hint.Font = C.F(7f, FontStyle.Regular); hint.ForeColor = C.Dim; }
             Btn(l, FindLike(root, "复制", typeof(Button)), new Rectangle(456, 172, 56, 34), "s", C.Bg);
             Btn(l, FindLike(root, "置顶", typeof(Button)), new Rectangle(520, 172, 56, 34), "s", C.Bg);
@@ -749,13 +749,13 @@ namespace Skin
             Btn(l, FindLike(root, "查看日志", typeof(Button)), new Rectangle(718, 172, 80, 34), "g", C.Bg);
 
             // Only the first ComboBox directly in root is handled.
-            ComboBox cb2 = null; foreach (Control c in root.Controls) if (c is ComboBox) { cb2 = (ComboBox)c; break; }
+            ComboBox cb = null; foreach (Control c in root.Controls) if (c is ComboBox) { cb = (ComboBox)c; break; }
             // The native combo is owner-drawn dark first and then collapsed behind a SkinCombo,
             // which is synced by Enforce.
-            DarkCombo(cb2);
+            DarkCombo(cb);
             // The native combo is collapsed and recorded in nativeTargets; the SkinCombo slot
             // starts at (130,174), next to the refresh-list button.
-            if (cb2 != null) { SkinCombo scb = new SkinCombo(cb2); HideNative(cb2); l.Add(Hide(cb2)); l.Add(Sx(scb, new Rectangle(130, 174, 140, 30))); }
+            if (cb != null) { SkinCombo scb = new SkinCombo(cb); HideNative(cb); l.Add(Hide(cb)); l.Add(Place(scb, new Rectangle(130, 174, 140, 30))); }
             // 复选/滑块改为与主背景一致的皮肤控件
             Chk(l, FindLike(root, "声音提醒", typeof(CheckBox)), new Rectangle(656, 236, 122, 24), C.Bg);
             // The volume caption is collapsed; the slider placed below takes its spot.
@@ -769,35 +769,35 @@ namespace Skin
                 // Every TrackBar gets its own slider, and all sliders are placed at the same
                 // rectangle.
                 SkinSlider sl = new SkinSlider(tb); HideNative(tb);
-                l.Add(Hide(tb)); l.Add(Sx(sl, new Rectangle(790, 232, 178, 30)));
+                l.Add(Hide(tb)); l.Add(Place(sl, new Rectangle(790, 232, 178, 30)));
             }
-            // These Sx calls move existing labels into fixed design positions; a label that is not
+            // These Place calls move existing labels into fixed design positions; a label that is not
             // found yields an empty slot.
-            l.Add(Sx(FindLike(root, "●", typeof(Label)), new Rectangle(26, 210, 14, 20)));
-            l.Add(Sx(FindLike(root, "检测所选", typeof(Label)), new Rectangle(44, 208, 516, 22)));
-            l.Add(Sx(FindLike(root, "日志：", typeof(Label)), new Rectangle(26, 236, 320, 18)));
-            l.Add(Sx(FindLike(root, "提醒功能可能漏报", typeof(Label)), new Rectangle(572, 208, 388, 22)));
+            l.Add(Place(FindLike(root, "●", typeof(Label)), new Rectangle(26, 210, 14, 20)));
+            l.Add(Place(FindLike(root, "检测所选", typeof(Label)), new Rectangle(44, 208, 516, 22)));
+            l.Add(Place(FindLike(root, "日志：", typeof(Label)), new Rectangle(26, 236, 320, 18)));
+            l.Add(Place(FindLike(root, "提醒功能可能漏报", typeof(Label)), new Rectangle(572, 208, 388, 22)));
             // The list occupies the area inside listCard, which is laid out 12 px larger on each
             // side at (14,270).
-            if (list != null) l.Add(Sx(list, new Rectangle(26, 286, 944, 236)));
-            l.Add(Sx(FindLike(root, "已屏蔽", typeof(Label)), new Rectangle(26, 540, 700, 22)));
+            if (list != null) l.Add(Place(list, new Rectangle(26, 286, 944, 236)));
+            l.Add(Place(FindLike(root, "已屏蔽", typeof(Label)), new Rectangle(26, 540, 700, 22)));
             l.Add(Hide(FindLike(root, "A-", typeof(Button))));
             l.Add(Hide(FindLike(root, "A+", typeof(Button))));
             List<Control> rv = new List<Control>();
             // Every RecordView is given the same rectangle inside the log card.
             foreach (Control c in root.Controls) if (c.GetType().Name == "RecordView") rv.Add(c);
-            foreach (Control c in rv) { c.BackColor = C.Card; l.Add(Sx(c, new Rectangle(28, 610, 940, 84))); }
+            foreach (Control c in rv) { c.BackColor = C.Card; l.Add(Place(c, new Rectangle(28, 610, 940, 84))); }
             // 榜单与提醒：自绘卡片垫底
             CardPanel listCard = new CardPanel(); listCard.Title = "";
             // Both cards are added to root and sent to the back, so they sit behind the list and
             // the log views but above root's own background.
             root.Controls.Add(listCard);
-            l.Add(Sx(listCard, new Rectangle(14, 270, 968, 268))); listCard.SendToBack();
+            l.Add(Place(listCard, new Rectangle(14, 270, 968, 268))); listCard.SendToBack();
             // An empty Title on the list card and a titled log card; both cards get slots, so they
             // scale with their contents.
             CardPanel logCard = new CardPanel(); logCard.Title = "实时提醒";
             root.Controls.Add(logCard);
-            l.Add(Sx(logCard, new Rectangle(14, 568, 968, 140))); logCard.SendToBack();
+            l.Add(Place(logCard, new Rectangle(14, 568, 968, 140))); logCard.SendToBack();
 
             // 其余未单独处理的标签统一配色
             foreach (Control c in root.Controls)
@@ -882,7 +882,7 @@ namespace Skin
             // 顶部拖放面板
             foreach (Control c in page.Controls)
                 if (c is Panel && !(c is CardPanel) && c.Top >= 40 && c.Top <= 130 && c.Width > 300)
-                { c.Dock = DockStyle.None; ((Panel)c).BorderStyle = BorderStyle.None; StripPaint(c); l.Add(Sx(c, new Rectangle(24, 68, 946, 84))); c.SendToBack(); }
+                { c.Dock = DockStyle.None; ((Panel)c).BorderStyle = BorderStyle.None; StripPaint(c); l.Add(Place(c, new Rectangle(24, 68, 946, 84))); c.SendToBack(); }
             // 「数据明细 / 导入表格」原标题藏掉，换自绘卡片标题
             l.Add(Hide(FindLike(page, "数据明细", typeof(Label))));
             // Both collapsed captions are pinned at 1×1 by Enforce; HideText later also collapses
@@ -893,11 +893,11 @@ namespace Skin
             // The control whose text contains 把导出的表格 is the native drop target; ForwardDrop later
             // routes the drawn labels' drags to it.
             Control drop = FindLike(page, "把导出的表格");
-            l.Add(Sx(drop, new Rectangle(30, 70, 930, 80)));
+            l.Add(Place(drop, new Rectangle(30, 70, 930, 80)));
             // 关掉 AutoSize 并清空 Paint 事件，避免残留文字被重画
             if (drop != null)
             {
-                // With AutoSize off, the bounds from Sx stick.
+                // With AutoSize off, the bounds from Place stick.
                 drop.AutoSize = false;
                 StripPaint(drop);
             }
@@ -906,10 +906,10 @@ namespace Skin
             if (dropEl != null) { dropEl.TextAlign = ContentAlignment.MiddleCenter; dropEl.BorderStyle = BorderStyle.None; }
 
             // 顶部拖拽块：自绘圆角卡片垫底
-            CardPanel dropBtn = new CardPanel(); dropBtn.Title = ""; dropBtn.Tag = KQ;
+            CardPanel dropCard = new CardPanel(); dropCard.Title = ""; dropCard.Tag = KQ;
             // This background card has no slot, so Enforce does not move or scale it.
-            dropBtn.Bounds = new Rectangle(14, 72, 968, 86);
-            page.Controls.Add(dropBtn); dropBtn.SendToBack();
+            dropCard.Bounds = new Rectangle(14, 72, 968, 86);
+            page.Controls.Add(dropCard); dropCard.SendToBack();
             // The drop control's own text is painted in C.Card so it blends into the card; the
             // drawn dz labels carry the visible wording instead.
             if (drop != null) { drop.BackColor = C.Card; drop.ForeColor = C.Card; drop.BringToFront(); }
@@ -920,12 +920,12 @@ namespace Skin
             // 搜索框外框：自绘圆角面板
             CardPanel findBox = new CardPanel(); findBox.Title = "";
             // The frame is brought to the front first; the search TextBox placed next is brought
-            // to front after it by Sx, so the box stays visible inside the frame.
+            // to front after it by Place, so the box stays visible inside the frame.
             findBox.Bounds = new Rectangle(20, 158, 276, 36);
             page.Controls.Add(findBox); findBox.BringToFront();
             // The native 搜索 caption is collapsed.
-            Control findEdit = FindLike(page, "搜索", typeof(Label));
-            l.Add(Hide(findEdit));   // 藏掉原「搜索」字标
+            Control searchCaption = FindLike(page, "搜索", typeof(Label));
+            l.Add(Hide(searchCaption));   // 藏掉原「搜索」字标
             // 「从电脑选择表格」/「添加固定提醒」/「固定提醒名单」：皮肤按钮
             Btn(l, FindLike(page, "从电脑选择表格", typeof(Button)), new Rectangle(824, 8, 148, 38), "p", C.Bg);
             // These two buttons sit inside the drop card, so their background colour is C.Card
@@ -933,22 +933,22 @@ namespace Skin
             Btn(l, FindLike(page, "添加固定提醒", typeof(Button)), new Rectangle(600, 92, 146, 36), "s", C.Card);
             Btn(l, FindLike(page, "固定提醒名单", typeof(Button)), new Rectangle(756, 92, 202, 36), "s", C.Card);
             // 搜索输入：第一个 TextBox 去边框放进圆角面板，并设置占位提示
-            TextBox tb0 = null; foreach (Control c in page.Controls) if (c is TextBox) { tb0 = (TextBox)c; break; }
+            TextBox searchBox = null; foreach (Control c in page.Controls) if (c is TextBox) { searchBox = (TextBox)c; break; }
             // The first TextBox directly on the page is taken as the search box and placed inside
             // findBox with a 10 px inset.
-            l.Add(Sx(tb0, new Rectangle(30, 166, 256, 26)));
-            if (tb0 != null)
+            l.Add(Place(searchBox, new Rectangle(30, 166, 256, 26)));
+            if (searchBox != null)
             {
-                tb0.BorderStyle = BorderStyle.None;
+                searchBox.BorderStyle = BorderStyle.None;
                 // C.CardHi sets the search box apart from the surrounding card.
-                tb0.BackColor = C.CardHi;
-                tb0.ForeColor = C.Text;
+                searchBox.BackColor = C.CardHi;
+                searchBox.ForeColor = C.Text;
             }
-            if (tb0 != null)
+            if (searchBox != null)
             {
                 // Reading Handle makes sure the native edit window exists before the message is
                 // sent to it.
-                IntPtr h = tb0.Handle;
+                IntPtr h = searchBox.Handle;
                 try { SendMessage(h, 0x1501, new IntPtr(1), "搜索昵称 / 快手号 / 直播间"); } catch { }
             }
 
@@ -961,7 +961,7 @@ namespace Skin
             foreach (Control c in page.Controls) if (c is DateTimePicker) { dp = (DateTimePicker)c; break; }
             // The native picker is collapsed and recorded in nativeTargets, and the SkinDate slot
             // sits between the two filter checkboxes.
-            if (dp != null) { SkinDate sd = new SkinDate(dp); HideNative(dp); l.Add(Hide(dp)); l.Add(Sx(sd, new Rectangle(418, 162, 120, 32))); }
+            if (dp != null) { SkinDate sd = new SkinDate(dp); HideNative(dp); l.Add(Hide(dp)); l.Add(Place(sd, new Rectangle(418, 162, 120, 32))); }
             Chk(l, FindLike(page, "已批作业筛选", typeof(CheckBox)), new Rectangle(548, 167, 144, 24), C.Bg);
             // Refresh, export and clear form a row of equal 66 px buttons spaced 72 px apart.
             Btn(l, FindLike(page, "刷新", typeof(Button)), new Rectangle(700, 162, 66, 32), "s", C.Bg);
@@ -970,13 +970,13 @@ namespace Skin
             l.Add(Hide(FindLike(page, "筛选", typeof(Label))));
 
             // 表格：放进自绘卡片
-            if (grid2 == null) foreach (Control c in page.Controls) if (c is DataGridView) { grid2 = (DataGridView)c; break; }
-            // grid2 is looked up only if it is still unset, then pinned inside dataCard, which
+            if (dataGrid == null) foreach (Control c in page.Controls) if (c is DataGridView) { dataGrid = (DataGridView)c; break; }
+            // dataGrid is looked up only if it is still unset, then pinned inside dataCard, which
             // starts 12 px further out.
-            if (grid2 != null) l.Add(Sx(grid2, new Rectangle(26, 240, 944, 392)));
+            if (dataGrid != null) l.Add(Place(dataGrid, new Rectangle(26, 240, 944, 392)));
 
-            l.Add(Sx(FindLike(page, "显示"), new Rectangle(26, 640, 700, 22)));
-            l.Add(Sx(FindLike(page, "数据存档"), new Rectangle(26, 668, 944, 24)));
+            l.Add(Place(FindLike(page, "显示"), new Rectangle(26, 640, 700, 22)));
+            l.Add(Place(FindLike(page, "数据存档"), new Rectangle(26, 668, 944, 24)));
             foreach (Control c in page.Controls)
                 if (c is Label) { c.BackColor = (c.Text.StartsWith("显示") || c.Text.StartsWith("数据存档")) ? C.Card : C.Bg; c.ForeColor = C.Dim; }
             // The loop above sets every label, including the drop label, to C.Dim, so the drop
@@ -987,7 +987,7 @@ namespace Skin
 
             // Styling also creates the two custom scroll bars; a failure of the theme call is
             // ignored.
-            if (grid2 != null) { StyleGrid(grid2); try { Native.SetWindowTheme(grid2.Handle, "DarkMode_Explorer", null); } catch { } }
+            if (dataGrid != null) { StyleGrid(dataGrid); try { Native.SetWindowTheme(dataGrid.Handle, "DarkMode_Explorer", null); } catch { } }
 
             // 拖拽块文案（自绘，拖拽事件转发给原生拖放面板）
             Label dz = new Label();
@@ -1034,18 +1034,18 @@ namespace Skin
             l.Add(Hide(FindLike(page, "手机同步设置")));
             l.Add(Hide(FindLike(page, "模拟器连接", typeof(Label))));
             // The waiting-for-connection status is placed as the first line of the sync card.
-            l.Add(Sx(FindLike(page, "等待连接"), new Rectangle(32, 126, 500, 34)));
+            l.Add(Place(FindLike(page, "等待连接"), new Rectangle(32, 126, 500, 34)));
 
             // 「已接收手机/已接收模拟器」统计面板：原生数字 Label 保留为数据源并隐藏，改由自绘行显示
-            Control inner = null;
+            Control statPanel = null;
             // The first Panel directly on the page is taken as the statistics panel.
-            foreach (Control c in page.Controls) if (c is Panel) { inner = c; break; }
-            if (inner != null)
+            foreach (Control c in page.Controls) if (c is Panel) { statPanel = c; break; }
+            if (statPanel != null)
             {
                 // 原生面板里的 Label，以数字开头的是统计值
                 List<Label> ls = new List<Label>();
                 // Only labels that are direct children of that panel are collected.
-                foreach (Control c in inner.Controls) { Label lb = c as Label; if (lb != null) ls.Add(lb); }
+                foreach (Control c in statPanel.Controls) { Label lb = c as Label; if (lb != null) ls.Add(lb); }
                 List<Label> vals = new List<Label>();
                 // A label whose trimmed text starts with an ASCII digit counts as a value; for
                 // example, 12 qualifies and 今日 does not.
@@ -1059,7 +1059,7 @@ namespace Skin
                 foreach (Label lb in ls) { lb.Visible = false; lb.Bounds = new Rectangle(0, 0, 1, 1); }
                 // Removing the panel's Paint handlers keeps its old drawing from showing through
                 // the new rows.
-                StripPaint(inner); inner.BackColor = C.Card;
+                StripPaint(statPanel); statPanel.BackColor = C.Card;
                 // 两行：「接收」标题 + 总数 + 今日数
                 for (int r = 0; r < 2; r++)
                 {
@@ -1069,11 +1069,11 @@ namespace Skin
                     lab.Text = (r == 0) ? "已接收手机" : "已接收模拟器";
                     lab.Tag = KQ; lab.Font = C.F(9f, FontStyle.Regular); lab.ForeColor = C.Dim; lab.BackColor = C.Card; lab.AutoSize = false;
                     lab.Bounds = new Rectangle(12, y, 128, 28); lab.TextAlign = ContentAlignment.MiddleLeft;
-                    inner.Controls.Add(lab);
-                    Label tgt = new Label();
-                    tgt.Text = "今日"; tgt.Tag = KQ; tgt.Font = C.F(9f, FontStyle.Regular); tgt.ForeColor = C.Dim; tgt.BackColor = C.Card; tgt.AutoSize = false;
-                    tgt.Bounds = new Rectangle(252, y, 44, 28); tgt.TextAlign = ContentAlignment.MiddleLeft;
-                    inner.Controls.Add(tgt);
+                    statPanel.Controls.Add(lab);
+                    Label today = new Label();
+                    today.Text = "今日"; today.Tag = KQ; today.Font = C.F(9f, FontStyle.Regular); today.ForeColor = C.Dim; today.BackColor = C.Card; today.AutoSize = false;
+                    today.Bounds = new Rectangle(252, y, 44, 28); today.TextAlign = ContentAlignment.MiddleLeft;
+                    statPanel.Controls.Add(today);
                     // Column x positions: 146 for the running total and 298 for today's count,
                     // right after the 今日 caption that ends at x 296.
                     int[] xs = { 146, 298 };
@@ -1082,7 +1082,7 @@ namespace Skin
                         Label val = new Label();
                         val.Text = "0"; val.Tag = KQ; val.Font = C.F(12f, FontStyle.Bold); val.ForeColor = C.Ok; val.BackColor = C.Card; val.AutoSize = false;
                         val.Bounds = new Rectangle(xs[c], y - 2, 58, 32); val.TextAlign = ContentAlignment.MiddleLeft;
-                        inner.Controls.Add(val);
+                        statPanel.Controls.Add(val);
                         // This index matches the order in which Enforce copies statLabs: r=0,c=0
                         // gives 0 and r=1,c=1 gives 3.
                         statVal[r * 2 + c] = val;
@@ -1091,34 +1091,34 @@ namespace Skin
                         // The unit label starts right after the 58 px value box, for example at
                         // 146+58 = 204.
                         unit.Bounds = new Rectangle(xs[c] + 58, y, 22, 28); unit.TextAlign = ContentAlignment.MiddleLeft;
-                        inner.Controls.Add(unit);
+                        statPanel.Controls.Add(unit);
                     }
                 }
             }
             // The panel is added to the slot list even when null, in which case Enforce skips it.
-            l.Add(Sx(inner, new Rectangle(32, 160, 512, 74)));
+            l.Add(Place(statPanel, new Rectangle(32, 160, 512, 74)));
             // Controls on this page sit inside cards, so the skins are given C.Card as their
             // background.
             Chk(l, FindLike(page, "主动拉取数据", typeof(CheckBox)), new Rectangle(32, 246, 160, 24), C.Card);
             Btn(l, FindLike(page, "手动手机IP", typeof(Button)), new Rectangle(200, 242, 112, 32), "s", C.Card);
-            l.Add(Sx(FindLike(page, "选择电脑网卡"), new Rectangle(32, 284, 512, 22)));
+            l.Add(Place(FindLike(page, "选择电脑网卡"), new Rectangle(32, 284, 512, 22)));
             ComboBox cb = null; foreach (Control c in page.Controls) if (c is ComboBox) { cb = (ComboBox)c; break; }
             // Same treatment as on the live page: the first ComboBox is owner-drawn dark and then
             // covered by a SkinCombo.
             DarkCombo(cb);
             // The native combo is collapsed and recorded in nativeTargets; the skin spans 372 px,
             // leaving room for the refresh button at x 416.
-            if (cb != null) { SkinCombo scb = new SkinCombo(cb); HideNative(cb); l.Add(Hide(cb)); l.Add(Sx(scb, new Rectangle(32, 310, 372, 30))); }
+            if (cb != null) { SkinCombo scb = new SkinCombo(cb); HideNative(cb); l.Add(Hide(cb)); l.Add(Place(scb, new Rectangle(32, 310, 372, 30))); }
             Btn(l, FindLike(page, "刷新网卡", typeof(Button)), new Rectangle(416, 309, 106, 32), "s", C.Card);
 
             // 右栏：手机端填写
-            l.Add(Sx(FindLike(page, "手机端", typeof(Label)), new Rectangle(594, 126, 360, 24)));
+            l.Add(Place(FindLike(page, "手机端", typeof(Label)), new Rectangle(594, 126, 360, 24)));
             TextBox ip = null;
             // 地址框：深色块 + 金色字
             foreach (Control c in page.Controls) if (c is TextBox && c.Text != null && c.Text.Contains(":")) { ip = (TextBox)c; break; }
             // The address box is the first TextBox whose text contains a colon; if none qualifies,
             // the slot holds null.
-            l.Add(Sx(ip, new Rectangle(594, 150, 226, 30)));
+            l.Add(Place(ip, new Rectangle(594, 150, 226, 30)));
             if (ip != null)
             {
                 ip.BorderStyle = BorderStyle.None;
@@ -1135,20 +1135,20 @@ namespace Skin
             Btn(l, FindLike(page, "重新监听", typeof(Button)), new Rectangle(686, 198, 86, 34), "s", C.Card);
             Btn(l, FindLike(page, "修复防火墙", typeof(Button)), new Rectangle(778, 198, 92, 34), "s", C.Card);
             Btn(l, FindLike(page, "清空占用", typeof(Button)), new Rectangle(876, 198, 84, 34), "s", C.Card);
-            l.Add(Sx(FindLike(page, "最近连接"), new Rectangle(594, 244, 360, 22)));
+            l.Add(Place(FindLike(page, "最近连接"), new Rectangle(594, 244, 360, 22)));
             // This runs after the explicit placements, so any control titled PC is collapsed
             // wherever it sits, and bright backgrounds are darkened throughout the page.
             FixConn(page, l);   // 去掉面板底的大图片 和 顶部 "PC"
             // 提示/路径等标签与文本框：同一张卡片里的提示用一致的字号与灰色
-            Control lb1 = FindLike(page, "手机和电脑连同一个"); if (lb1 != null) lb1.Font = C.F(8.5f, FontStyle.Regular);
+            Control hint = FindLike(page, "手机和电脑连同一个"); if (hint != null) hint.Font = C.F(8.5f, FontStyle.Regular);
             // The tall 116 px box leaves room for the multi-line help text in the smaller font.
-            l.Add(Sx(lb1, new Rectangle(594, 264, 364, 116)));
-            l.Add(Sx(FindLike(page, "未连接", typeof(Label)), new Rectangle(196, 404, 220, 30)));
-            l.Add(Sx(FindLike(page, "ADB 路径", typeof(Label)), new Rectangle(32, 450, 300, 24)));
+            l.Add(Place(hint, new Rectangle(594, 264, 364, 116)));
+            l.Add(Place(FindLike(page, "未连接", typeof(Label)), new Rectangle(196, 404, 220, 30)));
+            l.Add(Place(FindLike(page, "ADB 路径", typeof(Label)), new Rectangle(32, 450, 300, 24)));
             TextBox ad = null;
             // The path box is the first TextBox containing adb, ignoring case.
             foreach (Control c in page.Controls) if (c is TextBox && c.Text != null && c.Text.ToLower().Contains("adb")) { ad = (TextBox)c; break; }
-            l.Add(Sx(ad, new Rectangle(32, 476, 690, 28)));
+            l.Add(Place(ad, new Rectangle(32, 476, 690, 28)));
             if (ad != null)
             {
                 // Same read-only styling as the address box, with C.Text2 text.
@@ -1166,7 +1166,7 @@ namespace Skin
             Btn(l, FindLike(page, "模拟器内填", typeof(Button)), new Rectangle(32, 518, 236, 36), "s", C.Card);
             Btn(l, FindLike(page, "重新连接", typeof(Button)), new Rectangle(276, 518, 100, 36), "s", C.Card);
             Btn(l, FindLike(page, "检测模拟器", typeof(Button)), new Rectangle(384, 518, 106, 36), "s", C.Card);
-            l.Add(Sx(FindLike(page, "模拟器通过 ADB"), new Rectangle(32, 566, 900, 40)));
+            l.Add(Place(FindLike(page, "模拟器通过 ADB"), new Rectangle(32, 566, 900, 40)));
             foreach (Control c in page.Controls)
                 if (c is Label) { c.BackColor = C.Card; if (c.ForeColor.ToArgb() == Color.Black.ToArgb()) c.ForeColor = C.Dim; }
 
@@ -1226,7 +1226,7 @@ namespace Skin
             {
                 c.Dock = DockStyle.None;
                 // Dock is cleared first so the fixed rectangle takes effect.
-                l.Add(Sx(c, new Rectangle(30, 128, 934, 552)));
+                l.Add(Place(c, new Rectangle(30, 128, 934, 552)));
                 c.BackColor = C.Card; c.ForeColor = C.Text;
                 ((TextBox)c).BorderStyle = BorderStyle.None;
                 ((TextBox)c).Multiline = true; c.Font = C.F(10.5f, FontStyle.Regular);
@@ -1241,19 +1241,19 @@ namespace Skin
             {
                 // Writes the notes page's control list, including tags, to p4dump.txt under the
                 // same temp folder; any failure is swallowed.
-                System.Text.StringBuilder sb3 = new System.Text.StringBuilder();
-                foreach (Control c in page.Controls) sb3.AppendLine(c.GetType().Name + "|" + c.Text + "|" + c.Bounds + "|vis=" + c.Visible + "|tag=" + c.Tag);
-                File.WriteAllText(Path.Combine(Path.GetTempPath(), "kq5", "p4dump.txt"), sb3.ToString());
+                System.Text.StringBuilder sb = new System.Text.StringBuilder();
+                foreach (Control c in page.Controls) sb.AppendLine(c.GetType().Name + "|" + c.Text + "|" + c.Bounds + "|vis=" + c.Visible + "|tag=" + c.Tag);
+                File.WriteAllText(Path.Combine(Path.GetTempPath(), "kq5", "p4dump.txt"), sb.ToString());
             }
             catch { }
             // 其余未接管的原生控件隐藏
             try
             {
-                // The memo box is tagged KQ by Sx and the card is recognised by type name, so both
+                // The memo box is tagged KQ by Place and the card is recognised by type name, so both
                 // survive this loop.
                 foreach (Control c in page.Controls)
                 {
-                    // Controls tagged by Sx or MakeLabel are skipped.
+                    // Controls tagged by Place or MakeLabel are skipped.
                     if (c.Tag != null) continue;   // 已处理的控件不碰
                     string t = c.GetType().Name;
                     // Types named TitleBar are spared on this page in addition to skins and cards.
@@ -1281,9 +1281,9 @@ namespace Skin
                 Label em = new Label(); em.Text = "在这里记录今天的场次、名单调整、要盯的人……内容会自动保存。";
                 em.AutoSize = false; em.Bounds = new Rectangle(36, 138, 900, 26);
                 em.Font = C.F(10f, FontStyle.Regular); em.ForeColor = C.Mute; em.BackColor = C.Card;
-                // Brought to front above the memo box; it is kept in memoPh so Enforce can toggle
+                // Brought to front above the memo box; it is kept in memoPlaceholder so Enforce can toggle
                 // it.
-                page.Controls.Add(em); em.BringToFront(); memoPh = em;
+                page.Controls.Add(em); em.BringToFront(); memoPlaceholder = em;
                 // The initial visibility ignores focus; from the next Enforce call on, focus is
                 // taken into account too.
                 em.Visible = memoBox.Text.Length == 0;

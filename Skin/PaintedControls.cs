@@ -53,7 +53,7 @@ namespace Skin {
     /// text fits in Width-24; with Width 120 the text must measure at most 96 pixels. The key holds
     /// only the text and width, so a cached font is reused until one of them changes.
     /// </summary>
-    Font FitTxt(Graphics g,float baseSize){
+    Font FitFont(Graphics g,float baseSize){
       string k=Text+"|"+Width;
       if(fitKey==k && fitFont!=null)return fitFont;
       float sz=baseSize;
@@ -70,7 +70,7 @@ namespace Skin {
       // The tick is three points inside the box, drawn with round caps over a vertical gradient.
       if(on){U.VGradient(g,b,5,C.GoldSoft,C.Gold);using(var p=new Pen(C.Ink,2.2f)){p.StartCap=LineCap.Round;p.EndCap=LineCap.Round;g.DrawLines(p,new Point[]{new Point(b.X+4,b.Y+9),new Point(b.X+7,b.Y+12),new Point(b.X+13,b.Y+5)});}}
       else{U.Fill(g,b,5,hov?C.CardHi:C.Card);U.Stroke(g,b,5,hov?C.GoldDeep:C.Line);}
-      U.Text(g,Text,FitTxt(g,9f),Enabled?(on?C.Text:C.Dim):C.Mute,new Point(26,cy-10));
+      U.Text(g,Text,FitFont(g,9f),Enabled?(on?C.Text:C.Dim):C.Mute,new Point(26,cy-10));
       // The focus outline appears only when Windows is showing keyboard cues.
       if(Focused && ShowFocusCues)U.Stroke(g,new Rectangle(0,0,Width-1,Height-1),4,C.GoldDeep);
     }

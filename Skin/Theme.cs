@@ -20,9 +20,9 @@ namespace Skin {
                                              "kq4", "skin.log");
         static NavPanel nav;
         static TabControl tabs;
-        static TitleBar tb;
+        static TitleBar titleBar;
         static Form form;
-        static Timer t;
+        static Timer timer;
         static bool darkApplied;
         static bool logHooked;
         static ChromeResize chrome;
@@ -108,8 +108,8 @@ namespace Skin {
             // The nav and masks are built first, then the title bar, and the resize chrome is
             // attached last, once every child exists.
             BuildBody(f);
-            tb = new TitleBar(f);
-            f.Controls.Add(tb);
+            titleBar = new TitleBar(f);
+            f.Controls.Add(titleBar);
             // Install only after every child exists. The custom chrome
             // uses the native frame-resize affordance.
             chrome = new ChromeResize(f);
@@ -117,7 +117,7 @@ namespace Skin {
             // Teardown on close stops the timer and page styles, disposes the monitor and releases
             // the chrome window handle.
             f.FormClosed += delegate {
-                if (t != null) { t.Stop(); t.Dispose(); }
+                if (timer != null) { timer.Stop(); timer.Dispose(); }
                 PageStyles.Stop();
                 if (connectionMonitor != null) connectionMonitor.Dispose();
                 if (chrome != null) chrome.ReleaseHandle();
@@ -127,11 +127,11 @@ namespace Skin {
             f.ResumeLayout(true);
 
             // A repeated Apply stops and disposes the previous timer before starting a new one.
-            if (t != null) { t.Stop(); t.Dispose(); }
-            t = new Timer();
-            t.Interval = 250;
-            t.Tick += OnTick;
-            t.Start();
+            if (timer != null) { timer.Stop(); timer.Dispose(); }
+            timer = new Timer();
+            timer.Interval = 250;
+            timer.Tick += OnTick;
+            timer.Start();
             Log("scale=" + f.AutoScaleMode +
                 " asd=" + f.AutoScaleDimensions +
                 " cur=" + f.CurrentAutoScaleDimensions +
@@ -192,7 +192,7 @@ namespace Skin {
         static void LayoutShell() {
             if (form == null || form.IsDisposed) return;
             int W = form.ClientSize.Width, H = form.ClientSize.Height;
-            if (tb != null) tb.Bounds = new Rectangle(0, 0, W, 52);
+            if (titleBar != null) titleBar.Bounds = new Rectangle(0, 0, W, 52);
             if (nav != null) nav.Bounds =
                 new Rectangle(0, 52, 204, Math.Max(1, H - 52));
             if (tabs != null) {
@@ -220,7 +220,7 @@ namespace Skin {
             if (tabs != null) tabs.SendToBack();
             if (nav != null)  nav.BringToFront();
             foreach (Panel p in masks) p.BringToFront();
-            if (tb != null)  tb.BringToFront();
+            if (titleBar != null)  titleBar.BringToFront();
         }
 
         static Panel Mask(Form f, Rectangle r) {

@@ -252,7 +252,7 @@ public class ApplyElsewhere : MarshalByRefObject
             Form f = new Form();
             f.Controls.Add(new SkinButton(new Button { Text = "按钮" }, "s", C.Card));
             Theme.Apply(f);
-            Timer first = (Timer)typeof(Theme).GetField("t", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+            Timer first = (Timer)typeof(Theme).GetField("timer", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
             Theme.Apply(f);
             Application.OnThreadException(new Exception("probe"));
             r = new[] { File.ReadAllText(log), first.Enabled.ToString(), File.Exists(audit) ? File.ReadAllLines(audit).Last() : "" };
